@@ -61,12 +61,12 @@ namespace CryptoMAPI
                 throw new Exception("Не найден указанный файл с сертификатом: " + FileCertificate);
             }
             // Откроем сертификат
-            X509Certificate2 Certificate = new X509Certificate2();
+            X509Certificate2 Certificate;
             // Пробуем импортировать
             try {
-                // Import reads the certificate file. Any failure is rethrown with only its
+                // The constructor reads the certificate file. Any failure is rethrown with only its
                 // message, so the original exception type and stack are lost.
-                Certificate.Import(FileCertificate);
+                Certificate = new X509Certificate2(FileCertificate);
             }
             catch (Exception x1) {
                 throw new Exception("Ошибка при чтении сертификата: " + x1.Message);
@@ -372,12 +372,12 @@ namespace CryptoMAPI
                 throw new Exception("Не найден указанный файл с сертификатом: " + FileCertificate);
             }
             // Откроем сертификат
-            X509Certificate2 Certificate = new X509Certificate2();
+            X509Certificate2 Certificate;
             // Пробуем импортировать
             try {
-                // Any import failure is rethrown with only its message, the same as in
+                // Any failure to read the file is rethrown with only its message, the same as in
                 // GetDigestByCertificate.
-                Certificate.Import(FileCertificate);
+                Certificate = new X509Certificate2(FileCertificate);
             }
             catch (Exception x1) {
                 throw new Exception("Ошибка при чтении сертификата: " + x1.Message);

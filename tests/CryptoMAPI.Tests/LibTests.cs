@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Text;
 using CryptoMAPI;
 using Xunit;
@@ -9,6 +10,10 @@ namespace CryptoMAPI.Tests
     public class LibTests
     {
         static readonly byte[] Abc = Encoding.ASCII.GetBytes("abc");
+
+        static string Cert(string name) {
+            return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "certs", name);
+        }
 
         static string Hex(byte[] bytes) {
             return BitConverter.ToString(bytes).Replace("-", "").ToLowerInvariant();
@@ -26,6 +31,39 @@ namespace CryptoMAPI.Tests
         public void DictionaryValuesJoinInKeyOrder() {
             Assert.Equal("abc", Lib.GetDictionaryValues(new Dictionary<string, string> { { "b", "b" }, { "c", "c" }, { "a", "a" } }));
             Assert.Equal("", Lib.GetDictionaryValues(new Dictionary<string, string>()));
+        }
+    
+        [Fact]
+        public void DigestByCertificateFitsTheKey() {
+            Assert.Equal(Lib.GetDigest(Abc), Lib.GetDigestByCertificate(Abc, Cert("gost2001.cer")));
+            Assert.Equal(Lib.GetDigest2012_256(Abc), Lib.GetDigestByCertificate(Abc, Cert("gost2012_256.cer")));
+            Assert.Equal(Lib.GetDigest2012_512(Abc), Lib.GetDigestByCertificate(Abc, Cert("gost2012_512.cer")));
+        }
+
+        [Fact]
+        public void CertificateFileErrors() {
+            string notCertificate = Path.GetTempFileName();
+            File.WriteAllText(notCertificate, "not a certificate");
+            try {
+                Assert.Equal("Не реализован алгоритм хеширования, открытый ключ: 1.2.840.113549.1.1.1",
+                    Assert.Throws<Exception>(() => Lib.GetDigestByCertificate(Abc, Cert("rsa.cer"))).Message);
+                Assert.StartsWith("Не найден указанный файл с сертификатом: ",
+                    Assert.Throws<Exception>(() => Lib.GetDigestByCertificate(Abc, Cert("missing.cer"))).Message);
+                Assert.StartsWith("Ошибка при чтении сертификата: ",
+                    Assert.Throws<Exception>(() => Lib.GetDigestByCertificate(Abc, notCertificate)).Message);
+
+                Assert.Equal("Data is null",
+                    Assert.Throws<Exception>(() => Lib.VerifySignature(null, Abc, Cert("rsa.cer"))).Message);
+                Assert.Equal("SignedValue is null",
+                    Assert.Throws<Exception>(() => Lib.VerifySignature(Abc, null, Cert("rsa.cer"))).Message);
+                Assert.StartsWith("Не найден указанный файл с сертификатом: ",
+                    Assert.Throws<Exception>(() => Lib.VerifySignature(Abc, Abc, Cert("missing.cer"))).Message);
+                Assert.Equal("Не реализован алгоритм проверки для такого алгоритма: 1.2.840.113549.1.1.1",
+                    Assert.Throws<Exception>(() => Lib.VerifySignature(Abc, Abc, Cert("rsa.cer"))).Message);
+            }
+            finally {
+                File.Delete(notCertificate);
+            }
         }
     }
 }

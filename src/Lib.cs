@@ -283,9 +283,12 @@ namespace CryptoMAPI
                 throw new Exception("Нет данных для хеширования");
             }
             // BigInteger.ToString("X") gives uppercase hex and may add a leading "0" when the top
-            // bit is set, so that the value reads as positive. For example, 255 gives "0FF". Store
-            // lookup by serial number then depends on how the store matches leading zeros.
+            // bit is set, so that the value reads as positive. For example, 255 gives "0FF". A
+            // certificate writes its serial in whole bytes ("00FF"), so an odd length gets one more "0".
             string SerialNumberHEX = SerialNumber.ToString("X");
+            if (SerialNumberHEX.Length % 2 == 1) {
+                SerialNumberHEX = "0" + SerialNumberHEX;
+            }
             // Поиск сертификата по его серийнику
             X509Certificate2 Certificate = GetX509Certificate(SerialNumberHEX);
 

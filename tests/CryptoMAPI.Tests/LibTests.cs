@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using CryptoMAPI;
 using Xunit;
@@ -64,6 +65,49 @@ namespace CryptoMAPI.Tests
             finally {
                 File.Delete(notCertificate);
             }
+        }
+    
+        // Puts the RSA test certificate (serial 255, 00FF) into the user's store and the 34.10-2001
+        // one (serial 0x123, 0123) into the machine's, runs the test, then takes them out again.
+        static void WithStoredCertificates(Action test) {
+            X509Certificate2 rsa = new X509Certificate2(Cert("rsa.cer"));
+            X509Certificate2 gost = new X509Certificate2(Cert("gost2001.cer"));
+            X509Store user = new X509Store(StoreName.My, StoreLocation.CurrentUser);
+            X509Store machine = new X509Store(StoreName.My, StoreLocation.LocalMachine);
+            user.Open(OpenFlags.ReadWrite);
+            machine.Open(OpenFlags.ReadWrite);
+            try {
+                user.Add(rsa);
+                machine.Add(gost);
+                test();
+            }
+            finally {
+                user.Remove(rsa);
+                machine.Remove(gost);
+                user.Close();
+                machine.Close();
+            }
+        }
+
+        [Fact]
+        public void CertificatesAreFoundBySerialNumber() {
+            WithStoredCertificates(() => {
+                Assert.Equal("CN=CryptoMAPI test RSA", Lib.GetX509Certificate("00FF").Subject);
+                Assert.Equal("CN=CryptoMAPI test 34.10-2001", Lib.GetX509Certificate("0123").Subject);
+                Assert.Null(Lib.GetX509Certificate("0ABCDE"));
+            });
+        }
+
+        [Fact]
+        public void SignatureErrors() {
+            WithStoredCertificates(() => {
+                Assert.Equal("Нет данных для хеширования",
+                    Assert.Throws<Exception>(() => Lib.GetSignature(new byte[0], 255, "")).Message);
+                Assert.Equal("Не найден указанный сертификат (серийный номер:703710, в hex: 0ABCDE)",
+                    Assert.Throws<Exception>(() => Lib.GetSignature(Abc, 0xABCDE, "")).Message);
+                Assert.Equal("Не реализован алгоритм подписи, открытый ключ: 1.2.840.113549.1.1.1 (серийный номер:255, в hex: 00FF)",
+                    Assert.Throws<Exception>(() => Lib.GetSignature(Abc, 255, "")).Message);
+            });
         }
     }
 }

@@ -88,7 +88,7 @@ namespace CryptoPro.Sharpei
                     Containers.Add(name, pair);
                 }
             }
-            KeySizeValue = ((ECKeyParameters)pair.Public).Parameters.N.BitLength;
+            KeySizeValue = ((ECKeyParameters)pair.Public).Parameters.Curve.FieldSize;
             size = (KeySizeValue + 7) / 8;
         }
 

@@ -33,7 +33,7 @@ namespace CryptoMAPI.Tests
             Assert.Equal("abc", Lib.GetDictionaryValues(new Dictionary<string, string> { { "b", "b" }, { "c", "c" }, { "a", "a" } }));
             Assert.Equal("", Lib.GetDictionaryValues(new Dictionary<string, string>()));
         }
-    
+
         [Fact]
         public void DigestByCertificateFitsTheKey() {
             Assert.Equal(Lib.GetDigest(Abc), Lib.GetDigestByCertificate(Abc, Cert("gost2001.cer")));
@@ -66,7 +66,7 @@ namespace CryptoMAPI.Tests
                 File.Delete(notCertificate);
             }
         }
-    
+
         // Puts the RSA test certificate (serial 255, 00FF) into the user's store and the 34.10-2001
         // one (serial 0x123, 0123) into the machine's, runs the test, then takes them out again.
         static void WithStoredCertificates(Action test) {

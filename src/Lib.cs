@@ -96,12 +96,12 @@ namespace CryptoMAPI
             X509Certificate2 Result = null;
             X509Store user_store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
             user_store.Open(OpenFlags.ReadOnly);
-            X509Certificate2Collection UserCertificates = user_store.Certificates.Find(
+            X509Certificate2Collection FoundCertificates = user_store.Certificates.Find(
                 X509FindType.FindBySerialNumber, SerialNumberHEX, false);
             // Only an exact single match is accepted. Zero or several matches in the user store
             // both leave Result null and fall through to the machine store.
-            if (UserCertificates.Count == 1) {
-                Result = UserCertificates[0];
+            if (FoundCertificates.Count == 1) {
+                Result = FoundCertificates[0];
             }
             user_store.Close();
             // The machine store is searched only when the user store gave no unique match, so a
@@ -109,10 +109,10 @@ namespace CryptoMAPI
             if (Result == null) {
                 X509Store machine_store = new X509Store(StoreName.My, StoreLocation.LocalMachine);
                 machine_store.Open(OpenFlags.ReadOnly);
-                UserCertificates = machine_store.Certificates.Find(
+                FoundCertificates = machine_store.Certificates.Find(
                     X509FindType.FindBySerialNumber, SerialNumberHEX, false);
-                if (UserCertificates.Count == 1) {
-                    Result = UserCertificates[0];
+                if (FoundCertificates.Count == 1) {
+                    Result = FoundCertificates[0];
                 }
                 machine_store.Close();
             }

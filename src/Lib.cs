@@ -73,18 +73,18 @@ namespace CryptoMAPI
             }
 
             // Проверим тип открытого ключа для выбора алгоритма хеширования
-            if (Certificate.PublicKey.Oid.Value.ToString() == szOID_CP_GOST_R3410EL) {
+            if (Certificate.PublicKey.Oid.Value == szOID_CP_GOST_R3410EL) {
                 return GetDigest(Data);
             }
-            if (Certificate.PublicKey.Oid.Value.ToString() == szOID_CP_GOST_R3410_12_256) {
+            if (Certificate.PublicKey.Oid.Value == szOID_CP_GOST_R3410_12_256) {
                 return GetDigest2012_256(Data); // Только для алгоритма подписи 34.10-2012-256
             }
-            if (Certificate.PublicKey.Oid.Value.ToString() == szOID_CP_GOST_R3410_12_512) {
+            if (Certificate.PublicKey.Oid.Value == szOID_CP_GOST_R3410_12_512) {
                 return GetDigest2012_512(Data); // Только для алгоритма подписи 34.10-2012-512
             }
             // Certificates with other key types are rejected here rather than hashed with the
             // default algorithm.
-            throw new Exception("Не реализован алгоритм хеширования, открытый ключ: " + Certificate.PublicKey.Oid.Value.ToString());
+            throw new Exception("Не реализован алгоритм хеширования, открытый ключ: " + Certificate.PublicKey.Oid.Value);
         }
 
         /// <summary>
@@ -297,23 +297,23 @@ namespace CryptoMAPI
             }
 
             // Опеределение типа открытого ключа (2001)
-            if (Certificate.PublicKey.Oid.Value.ToString() == szOID_CP_GOST_R3410EL) {
+            if (Certificate.PublicKey.Oid.Value == szOID_CP_GOST_R3410EL) {
                 return GetSignature2001(Data, Certificate, ContainerPassword);
             }
 
             // Опеределение типа открытого ключа (2012_256)
-            if (Certificate.PublicKey.Oid.Value.ToString() == szOID_CP_GOST_R3410_12_256) {
+            if (Certificate.PublicKey.Oid.Value == szOID_CP_GOST_R3410_12_256) {
                 return GetSignature2012_256(Data, Certificate, ContainerPassword);
             }
 
             // Опеределение типа открытого ключа (2012_512)
-            if (Certificate.PublicKey.Oid.Value.ToString() == szOID_CP_GOST_R3410_12_512) {
+            if (Certificate.PublicKey.Oid.Value == szOID_CP_GOST_R3410_12_512) {
                 return GetSignature2012_512(Data, Certificate, ContainerPassword);
             }
 
             // Only the three GOST OIDs above are handled. Any other key type ends here with the
             // OID and serial in the message.
-            throw new Exception("Не реализован алгоритм подписи, открытый ключ: " + Certificate.PublicKey.Oid.Value.ToString() +
+            throw new Exception("Не реализован алгоритм подписи, открытый ключ: " + Certificate.PublicKey.Oid.Value +
                                         " (серийный номер:" + SerialNumber.ToString() + ", в hex: " + SerialNumberHEX + ")" );
 
         }
@@ -387,17 +387,17 @@ namespace CryptoMAPI
             }
 
             // Определяем алгоритм проверки подписи из открытого ключа сертификата
-            if (Certificate.PublicKey.Oid.Value.ToString() == szOID_CP_GOST_R3410EL) {
+            if (Certificate.PublicKey.Oid.Value == szOID_CP_GOST_R3410EL) {
                 return VerifySignature2001(Data, SignedValue, Certificate);
             }
-            if (Certificate.PublicKey.Oid.Value.ToString() == szOID_CP_GOST_R3410_12_256) {
+            if (Certificate.PublicKey.Oid.Value == szOID_CP_GOST_R3410_12_256) {
                 return VerifySignature2012_256(Data, SignedValue, Certificate);
             }
-            if (Certificate.PublicKey.Oid.Value.ToString() == szOID_CP_GOST_R3410_12_512) {
+            if (Certificate.PublicKey.Oid.Value == szOID_CP_GOST_R3410_12_512) {
                 return VerifySignature2012_512(Data, SignedValue, Certificate);
             }
 
-            throw new Exception("Не реализован алгоритм проверки для такого алгоритма: " + Certificate.PublicKey.Oid.Value.ToString());
+            throw new Exception("Не реализован алгоритм проверки для такого алгоритма: " + Certificate.PublicKey.Oid.Value);
         }
 
 
